@@ -1,0 +1,9 @@
+namespace Dalnodex.Core.Extraction;
+
+/// <summary>
+/// Runs one document through extraction, definitions and optional page lookup.
+/// </summary>
+public interface IExtractionWorkflow
+{
+    Task<ExtractionResult> ExtractAsync(ExtractionRequest request, CancellationToken cancellationToken);
+}
