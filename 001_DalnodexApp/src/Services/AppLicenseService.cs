@@ -55,7 +55,7 @@ public sealed class AppLicenseService : IAppLicenseService
                 new RsaLicenseLeaseValidator(validationKeyPem)),
             machineIdentityProvider,
             typeof(AppLicenseService).Assembly.GetName().Version?.ToString() ?? "0.0.0",
-            currentVersionProvider: null);
+            machineNameProvider: null);
 
         return new AppLicenseService(manager);
     }
@@ -150,10 +150,10 @@ public sealed class AppLicenseService : IAppLicenseService
     private static LicenseStatus UnconfiguredStatus()
     {
         return new LicenseStatus(
-            state: LicenseState.GracePeriod,
-            nextCheckAtUtc: null,
-            message: "License validation key is missing or invalid for this build. Set DALNODEX_LICENSE_PUBLIC_KEY_PEM during debug/development runs or package a valid LicensePublicKey.pem before release.",
-            reason: LicenseStatusReason.MachineActivationRequired);
+            State: LicenseState.GracePeriod,
+            ExpiresAtUtc: null,
+            Message: "License validation key is missing or invalid for this build. Set DALNODEX_LICENSE_PUBLIC_KEY_PEM during debug/development runs or package a valid LicensePublicKey.pem before release.",
+            Reason: LicenseStatusReason.MachineActivationRequired);
     }
 
     private static InvalidOperationException UnconfiguredOperationException()

@@ -73,7 +73,7 @@ public static class PackagedOfficeAutomationSelfTest
             CreateSelfTestLegacyDoc(legacyDocumentPath);
 
             var text = await new WordAutomationTextExtractor()
-                .ExtractAsync(inputDocumentPath, preserveHeadersAndFooters: true, cancellationToken)
+                .ExtractAsync(inputDocumentPath, requireExactWordPageNumbers: true, cancellationToken)
                 .ConfigureAwait(true);
             textExtractionSucceeded = text.Pages.Any(page => page.Text.Contains("NASA", StringComparison.Ordinal));
 
@@ -81,14 +81,14 @@ public static class PackagedOfficeAutomationSelfTest
                 .GetPageNumbersAsync(
                     inputDocumentPath,
                     new[] { "NASA" },
-                    PageReportingMode.SinglePdf,
+                    PageReportingMode.FirstPage,
                     cancellationToken)
                 .ConfigureAwait(true);
             exactPageLookupSucceeded = exactPages.TryGetValue("NASA", out var exactPageNumbers)
                 && exactPageNumbers.Contains(1);
 
             text = await new WordAutomationTextExtractor()
-                .ExtractAsync(legacyDocumentPath, preserveHeadersAndFooters: false, cancellationToken)
+                .ExtractAsync(legacyDocumentPath, requireExactWordPageNumbers: false, cancellationToken)
                 .ConfigureAwait(true);
             legacyDocExtractionSucceeded = text.CombinedText.Contains("LEGACYDOC", StringComparison.Ordinal);
 
@@ -96,7 +96,7 @@ public static class PackagedOfficeAutomationSelfTest
                 .GetPageNumbersAsync(
                     legacyDocumentPath,
                     new[] { "LEGACYDOC" },
-                    PageReportingMode.SeparatePerFile,
+                    PageReportingMode.AllPages,
                     cancellationToken)
                 .ConfigureAwait(true);
             legacyDocPageLookupSucceeded = exactPages.TryGetValue("LEGACYDOC", out var legacyDocPageNumbers)
@@ -105,7 +105,7 @@ public static class PackagedOfficeAutomationSelfTest
             failedTextExtractionPathHandled = await ThrowsUnsupportedDocumentExceptionAsync(
                 () => new WordAutomationTextExtractor().ExtractAsync(
                     missingDocumentPath,
-                    preserveHeadersAndFooters: true,
+                    requireExactWordPageNumbers: true,
                     cancellationToken))
                 .ConfigureAwait(true);
 
@@ -113,7 +113,7 @@ public static class PackagedOfficeAutomationSelfTest
                 () => new WordAutomationLayoutService().GetPageNumbersAsync(
                     missingDocumentPath,
                     new[] { "NASA" },
-                    PageReportingMode.SinglePdf,
+                    PageReportingMode.FirstPage,
                     cancellationToken))
                 .ConfigureAwait(true);
 

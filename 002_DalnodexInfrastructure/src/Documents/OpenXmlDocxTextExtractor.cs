@@ -30,7 +30,7 @@ public sealed class OpenXmlDocxTextExtractor : IDocumentTextExtractor
         // approximate.
         return Task.FromResult(new DocumentText(
             [new DocumentPage(1, text)],
-            DocumentFidelity.Approximate,
+            DocumentFidelity.StructureOnly,
             "docx-openxml"));
     }
 

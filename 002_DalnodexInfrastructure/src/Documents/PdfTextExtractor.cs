@@ -27,7 +27,7 @@ public sealed class PdfTextExtractor : IDocumentTextExtractor
             throw new UnsupportedDocumentException("This PDF does not contain selectable text. OCR is not supported in this release.");
         }
 
-        return Task.FromResult(new DocumentText(pages, DocumentFidelity.Exact, "pdf-text"));
+        return Task.FromResult(new DocumentText(pages, DocumentFidelity.PageExact, "pdf-text"));
     }
 
     private static string ExtractPageText(UglyToad.PdfPig.Content.Page page)

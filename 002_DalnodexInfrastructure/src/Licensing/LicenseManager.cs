@@ -113,13 +113,13 @@ public sealed class LicenseManager
             return storedStatus;
         }
 
-        if (!licensePolicy.CanAttemptOnlineRefresh(current).CanAttemptRefresh)
+        if (!licensePolicy.CanAttemptOnlineRefresh(current).CanRefresh)
         {
             return storedStatus;
         }
 
         var refreshDecision = licensePolicy.ShouldRefresh(current);
-        if (!force && !refreshDecision.ShouldRefresh && storedStatus.State != LicenseState.ClockSkewDetected)
+        if (!force && !refreshDecision.ShouldRefresh && storedStatus.State != LicenseState.ClockRollbackDetected)
         {
             return storedStatus;
         }
@@ -137,7 +137,7 @@ public sealed class LicenseManager
                 LicenseState.Invalid,
                 current.ExpiresAtUtc,
                 "The licensing service rejected this computer license. Activate this computer again with the email used to sign up.",
-                LicenseStatusReason.ServiceRejectedComputerLicense);
+                LicenseStatusReason.ServiceRejectedLease);
         }
         catch (HttpRequestException)
         {
@@ -234,7 +234,7 @@ public sealed class LicenseManager
         }
 
         var refreshEligibility = licensePolicy.CanAttemptOnlineRefresh(current);
-        if (!refreshEligibility.CanAttemptRefresh)
+        if (!refreshEligibility.CanRefresh)
         {
             throw new InvalidOperationException(
                 "Activate or refresh this computer before unregistering it. " + refreshEligibility.Reason);
@@ -244,7 +244,7 @@ public sealed class LicenseManager
         var trustState = await licenseStore.LoadTrustStateAsync(cancellationToken);
         var status = await EvaluateStoredLeaseAsync(lease, trustState, cancellationToken);
         // Checked before the general proof check so the user gets the clock-specific message.
-        if (status.State == LicenseState.ClockSkewDetected)
+        if (status.State == LicenseState.ClockRollbackDetected)
         {
             throw new InvalidOperationException(
                 "Correct the system clock and refresh this computer before unregistering it. " + status.Message);
@@ -325,7 +325,7 @@ public sealed class LicenseManager
         LicenseTrustState? trustState,
         CancellationToken cancellationToken)
     {
-        // A usable lease without trust state is downgraded to ClockSkewDetected and no trust state
+        // A usable lease without trust state is downgraded to ClockRollbackDetected and no trust state
         // is created, so only an online refresh can establish one.
         if (lease is not null && trustState is null)
         {
@@ -339,7 +339,7 @@ public sealed class LicenseManager
     private static LicenseStatus CreateMissingTrustStateStatus(LicenseLease lease)
     {
         return new LicenseStatus(
-            LicenseState.ClockSkewDetected,
+            LicenseState.ClockRollbackDetected,
             lease.ExpiresAtUtc,
             "The local license trust state is missing. Connect to refresh the license.",
             LicenseStatusReason.MissingTrustState);

@@ -132,7 +132,7 @@ public sealed class WordAutomationLayoutService
                     pages.Add(Convert.ToInt32(range.Information[1]));
 
                     // In this mode only the first match's page is reported.
-                    if (pageMode == PageReportingMode.FilePage)
+                    if (pageMode == PageReportingMode.FirstPage)
                     {
                         break;
                     }

@@ -53,8 +53,8 @@ public sealed class WordAutomationTextExtractor : IDocumentTextExtractor
                 return new DocumentText(
                     [new DocumentPage(1, text)],
                     requireExactWordPageNumbers
-                        ? DocumentFidelity.HighFidelity
-                        : DocumentFidelity.BestEffortNativeLayout,
+                        ? DocumentFidelity.PageExact
+                        : DocumentFidelity.StructureOnly,
                     "word-automation");
             }
             catch (COMException exception)

@@ -5,5 +5,8 @@ namespace Dalnodex.Core.Extraction;
 /// </summary>
 public interface IExtractionWorkflow
 {
+    /// <summary>
+    /// Cancellation flows through the whole extraction.
+    /// </summary>
     Task<ExtractionResult> ExtractAsync(ExtractionRequest request, CancellationToken cancellationToken);
 }

@@ -42,7 +42,7 @@ public sealed class RegexAcronymExtractor : IAcronymExtractor
             }
         }
 
-        var orderedAcronyms = request.SortMode == AcronymSortMode.FirstAppearance
+        IEnumerable<string> orderedAcronyms = request.SortMode == AcronymSortMode.FirstAppearance
             ? firstAppearanceOrder
             : rowsByAcronym.Keys.OrderBy(value => value, StringComparer.CurrentCulture);
 

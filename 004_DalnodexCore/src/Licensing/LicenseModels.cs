@@ -17,7 +17,9 @@ public enum LicenseState
     /// Set when the clock appears to move backwards against stored trust metadata.
     /// </summary>
     ClockRollbackDetected = 5,
-    MachineMismatch = 6
+    MachineMismatch = 6,
+    Invalid = 7,
+    GracePeriod = 8
 }
 
 /// <summary>
@@ -40,5 +42,56 @@ public enum LicenseStatusReason
     MissingEntitlement,
     ClockRollbackDetected,
     UnconfiguredBuild,
-    ServiceRejectedLease
+    ServiceRejectedLease,
+    MissingTrustState,
+    MachineActivationRequired
 }
+
+/// <summary>
+/// A signed lease for one machine; the signature covers every other field through
+/// LicenseLeaseSigningPayload.
+/// </summary>
+public sealed record LicenseLease(
+    string CustomerId,
+    string MachineId,
+    string SeatId,
+    IReadOnlyList<string> Entitlements,
+    DateTimeOffset IssuedAtUtc,
+    DateTimeOffset ExpiresAtUtc,
+    DateTimeOffset LastServerTimeUtc,
+    string SignatureAlgorithm,
+    string SigningKeyId,
+    string Signature);
+
+/// <summary>
+/// Local anti-rollback metadata for the machine and seat of the stored lease.
+/// </summary>
+public sealed record LicenseTrustState(
+    string MachineId,
+    string SeatId,
+    DateTimeOffset LastObservedUtc,
+    DateTimeOffset LastServerTimeUtc);
+
+public sealed record LicenseStatus(
+    LicenseState State,
+    DateTimeOffset? ExpiresAtUtc,
+    string Message,
+    LicenseStatusReason Reason)
+{
+    /// <summary>
+    /// Only a lease that still works offline allows use; RefreshFailed is derived only from such a
+    /// lease.
+    /// </summary>
+    public bool AllowsOfflineUse =>
+        State is LicenseState.Active or LicenseState.ExpiringSoon or LicenseState.RefreshFailed;
+
+    /// <summary>
+    /// A genuine lease that has only run out can still prove this computer to release its seat.
+    /// </summary>
+    public bool AllowsCurrentDeviceDeactivationProof =>
+        AllowsOfflineUse || Reason == LicenseStatusReason.OfflineLeaseExpired;
+}
+
+public sealed record LicenseRefreshDecision(bool ShouldRefresh, string Reason);
+
+public sealed record LicenseRefreshEligibility(bool CanRefresh, string Reason);

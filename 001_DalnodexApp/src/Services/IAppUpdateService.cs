@@ -1,0 +1,6 @@
+namespace Dalnodex.App.Services;
+
+public interface IAppUpdateService
+{
+    Task<AppUpdateStatus> CheckForUpdateAsync(CancellationToken cancellationToken);
+}

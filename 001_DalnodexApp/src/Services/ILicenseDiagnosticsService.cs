@@ -1,0 +1,6 @@
+namespace Dalnodex.App.Services;
+
+public interface ILicenseDiagnosticsService
+{
+    Task ExportAsync(string outputPath, LicenseDiagnosticsSnapshot snapshot, CancellationToken cancellationToken);
+}
