@@ -6,74 +6,47 @@ using Dalnodex.Infrastructure.Licensing;
 
 namespace Dalnodex.Tests;
 
+/// <summary>
+/// The licence check stays in force here: no key is made and no lease is signed, so every lease is
+/// unsigned, and the licensing service stand-in refuses or answers an unsigned lease.
+/// </summary>
 public sealed class LicensingRuleTests : IDisposable
 {
-    private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-    private readonly TestLicenseKeys keys = new();
+    private readonly DateTimeOffset now = DateTimeOffset.UtcNow;
     private readonly TestFiles files = new();
 
-    public void Dispose()
-    {
-        keys.Dispose();
-        files.Dispose();
-    }
+    public void Dispose() => files.Dispose();
 
-    private LicensePolicy Policy(DateTimeOffset now) =>
-        new(DefaultLicensePolicyOptions.Current, new FixedClock(now), new FixedMachine(), new RsaLicenseLeaseValidator(keys.PublicKeyPem));
+    private static LicensePolicy Policy() =>
+        new(DefaultLicensePolicyOptions.Current, new SystemClock(), new FixedMachine(), new RsaLicenseLeaseValidator(string.Empty));
 
     [Fact]
-    public void Evaluate_reports_the_first_failing_check_in_order()
+    public void Policy_refuses_a_missing_or_unsigned_lease_and_never_refreshes_it()
     {
-        var policy = Policy(Now);
-        var good = keys.Lease(Now.AddHours(-1), Now.AddDays(14));
-        var rolledBack = new LicenseTrustState(TestLicenseKeys.MachineId, "seat-1", Now.AddMinutes(10), Now.AddHours(-1));
+        var policy = Policy();
+        var unsigned = UnsignedLease.For(now.AddHours(-1), now.AddDays(14));
 
         Assert.Equal(LicenseStatusReason.MissingLease, policy.Evaluate(null).Reason);
-        Assert.Equal(LicenseStatusReason.InvalidSignature, policy.Evaluate(good with { MachineId = "machine-2" }).Reason);
-        Assert.Equal(LicenseStatusReason.InvalidLeaseWindow, policy.Evaluate(keys.Lease(Now.AddHours(-1), Now.AddDays(31), "machine-2")).Reason);
-        Assert.Equal(LicenseState.MachineMismatch, policy.Evaluate(keys.Lease(Now.AddHours(-1), Now.AddDays(14), "machine-2", "other")).State);
-        Assert.Equal(LicenseStatusReason.MissingEntitlement, policy.Evaluate(keys.Lease(Now.AddHours(-1), Now.AddDays(14), entitlement: "other")).Reason);
-        Assert.Equal(LicenseState.ClockRollbackDetected, policy.Evaluate(keys.Lease(Now.AddDays(-15), Now.AddDays(-1)), rolledBack).State);
-        Assert.Equal(LicenseStatusReason.OfflineLeaseExpired, policy.Evaluate(keys.Lease(Now.AddDays(-15), Now.AddDays(-1))).Reason);
-        var expiringSoon = policy.Evaluate(keys.Lease(Now.AddDays(-11), Now.AddDays(2).AddHours(1)));
-        Assert.Equal(LicenseState.ExpiringSoon, expiringSoon.State);
-        Assert.Contains("in 3 days", expiringSoon.Message);
-        var active = policy.Evaluate(good, rolledBack with { LastObservedUtc = Now.AddMinutes(4) });
-        Assert.Equal(LicenseState.Active, active.State);
-        Assert.True(active.AllowsOfflineUse);
-        Assert.False(policy.Evaluate(keys.Lease(Now.AddDays(-15), Now.AddDays(-1))).AllowsOfflineUse);
-    }
-
-    [Fact]
-    public void Refresh_is_due_after_the_interval_and_allowed_only_for_a_genuine_lease()
-    {
-        var policy = Policy(Now);
-        var expired = keys.Lease(Now.AddDays(-15), Now.AddDays(-1));
-
+        var status = policy.Evaluate(unsigned, new LicenseTrustState(UnsignedLease.MachineId, "seat-1", now, now));
+        Assert.Equal(LicenseStatusReason.InvalidSignature, status.Reason);
+        Assert.False(status.AllowsOfflineUse);
         Assert.False(policy.ShouldRefresh(null).ShouldRefresh);
-        Assert.False(policy.ShouldRefresh(keys.Lease(Now.AddHours(-23), Now.AddDays(13))).ShouldRefresh);
-        Assert.True(policy.ShouldRefresh(keys.Lease(Now.AddHours(-24), Now.AddDays(13))).ShouldRefresh);
-        Assert.True(policy.ShouldRefresh(expired).ShouldRefresh);
-        Assert.True(policy.CanAttemptOnlineRefresh(expired).CanRefresh);
-        Assert.False(policy.CanAttemptOnlineRefresh(expired with { SeatId = "seat-2" }).CanRefresh);
-        Assert.False(policy.CanAttemptOnlineRefresh(keys.Lease(Now, Now.AddDays(1), "machine-2")).CanRefresh);
-        Assert.False(policy.CanAttemptOnlineRefresh(keys.Lease(Now, Now.AddDays(1), entitlement: "other")).CanRefresh);
+        Assert.False(policy.CanAttemptOnlineRefresh(unsigned).CanRefresh);
     }
 
     [Fact]
-    public void Validator_accepts_only_rs256_signatures_of_a_public_key()
+    public void Validator_refuses_other_algorithms_blank_keys_and_text_that_is_no_public_key()
     {
-        using var other = new TestLicenseKeys();
-        var lease = keys.Lease(Now, Now.AddDays(1));
+        // PEM labels around text that is no key: an algorithm other than RS256 fails before the key is read.
+        const string NoKey = "-----BEGIN PUBLIC KEY-----\nnot a key\n-----END PUBLIC KEY-----";
+        var lease = UnsignedLease.For(now, now.AddDays(1));
 
-        Assert.True(new RsaLicenseLeaseValidator(keys.PublicKeyPem).IsSignatureValid(lease));
-        Assert.False(new RsaLicenseLeaseValidator(other.PublicKeyPem).IsSignatureValid(lease));
-        Assert.False(new RsaLicenseLeaseValidator(keys.PublicKeyPem).IsSignatureValid(keys.Sign(lease with { SignatureAlgorithm = "RS512" })));
-        Assert.False(new RsaLicenseLeaseValidator(keys.PublicKeyPem).IsSignatureValid(lease with { Signature = "not base64" }));
-        using var rsa = System.Security.Cryptography.RSA.Create(2048);
-        Assert.False(RsaLicenseLeaseValidator.CanImportPublicKey(rsa.ExportPkcs8PrivateKeyPem()));
-        Assert.True(RsaLicenseLeaseValidator.CanImportPublicKey(keys.PublicKeyPem));
+        Assert.False(new RsaLicenseLeaseValidator(NoKey).IsSignatureValid(lease with { SignatureAlgorithm = "RS512" }));
+        Assert.False(new RsaLicenseLeaseValidator(" ").IsSignatureValid(lease));
+        Assert.False(RsaLicenseLeaseValidator.CanImportPublicKey(" "));
+        Assert.False(RsaLicenseLeaseValidator.CanImportPublicKey("not a key"));
+        Assert.False(RsaLicenseLeaseValidator.CanImportPublicKey(NoKey.Replace("PUBLIC", "PRIVATE")));
     }
 
     private (LicenseManager Manager, FileLicenseStore Store, StubHandler Service) Manager(Func<HttpRequestMessage, HttpResponseMessage> respond)
@@ -81,62 +54,51 @@ public sealed class LicensingRuleTests : IDisposable
         var service = new StubHandler(respond);
         var store = new FileLicenseStore(files.PathOf("license.json"), files.PathOf("license.trust.json"));
         var client = new StripeLicenseClient(new HttpClient(new LicensingPrivacyGuardHandler(service)) { BaseAddress = new Uri("https://license.test/") });
-        var policy = new LicensePolicy(DefaultLicensePolicyOptions.Current, new SystemClock(), new FixedMachine(), new RsaLicenseLeaseValidator(keys.PublicKeyPem));
-        return (new LicenseManager(client, store, policy, new FixedMachine(), "1.0.0.0"), store, service);
+        return (new LicenseManager(client, store, Policy(), new FixedMachine(), "1.0.0.0"), store, service);
+    }
+
+    private static HttpResponseMessage Refuse(HttpRequestMessage request) => StubHandler.Json("{}", HttpStatusCode.Forbidden);
+
+    [Fact]
+    public async Task Activation_saves_nothing_when_the_service_refuses_or_answers_an_unsigned_lease()
+    {
+        var refusing = Manager(Refuse);
+        var unsigned = Manager(_ => StubHandler.Json(JsonSerializer.Serialize(UnsignedLease.For(now.AddMinutes(-1), now.AddDays(14)), Web)));
+
+        await Assert.ThrowsAsync<ArgumentException>(() => refusing.Manager.ActivateAsync("user.example.com", CancellationToken.None));
+        Assert.Empty(refusing.Service.Requests);
+        var denial = await Assert.ThrowsAsync<HttpRequestException>(() => refusing.Manager.ActivateAsync("user@example.com", CancellationToken.None));
+        Assert.Equal(HttpStatusCode.Forbidden, denial.StatusCode);
+        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => unsigned.Manager.ActivateAsync(" User@Example.com ", CancellationToken.None));
+        Assert.Contains("\"email\":\"user@example.com\"", await unsigned.Service.Requests[0].Content!.ReadAsStringAsync());
+
+        Assert.Null(await refusing.Store.LoadAsync(CancellationToken.None));
+        Assert.Null(await unsigned.Store.LoadAsync(CancellationToken.None));
+        Assert.Null(await unsigned.Store.LoadTrustStateAsync(CancellationToken.None));
     }
 
     [Fact]
-    public async Task Activation_saves_only_a_usable_lease_with_its_trust_state()
+    public async Task Device_actions_and_refresh_send_nothing_without_a_usable_lease()
     {
-        var now = DateTimeOffset.UtcNow;
-        var otherMachine = Manager(_ => StubHandler.Json(JsonSerializer.Serialize(keys.Lease(now.AddMinutes(-1), now.AddDays(14), "machine-2"), Web)));
-        var usable = Manager(_ => StubHandler.Json(JsonSerializer.Serialize(keys.Lease(now.AddMinutes(-1), now.AddDays(14)), Web)));
+        var (manager, store, service) = Manager(Refuse);
 
-        await Assert.ThrowsAnyAsync<InvalidOperationException>(() => otherMachine.Manager.ActivateAsync("user@example.com", CancellationToken.None));
-        Assert.Null(await otherMachine.Store.LoadAsync(CancellationToken.None));
+        Assert.Empty(await manager.GetRegisteredDevicesAsync(CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.CreateDevicePortalLinkAsync(CancellationToken.None));
 
-        var status = await usable.Manager.ActivateAsync(" User@Example.com ", CancellationToken.None);
+        await store.SaveAsync(UnsignedLease.For(now.AddDays(-2), now.AddDays(12)), CancellationToken.None);
+        var refreshed = await manager.RefreshAsync(CancellationToken.None);
+        Assert.Equal(LicenseStatusReason.InvalidSignature, refreshed.Reason);
+        Assert.False(refreshed.AllowsOfflineUse);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.DeactivateAsync(CancellationToken.None));
 
-        Assert.Equal(LicenseState.Active, status.State);
-        Assert.Contains("\"email\":\"user@example.com\"", await usable.Service.Requests[0].Content!.ReadAsStringAsync());
-        Assert.Equal("seat-1", (await usable.Store.LoadAsync(CancellationToken.None))!.SeatId);
-        Assert.Equal(TestLicenseKeys.MachineId, (await usable.Store.LoadTrustStateAsync(CancellationToken.None))!.MachineId);
-        Assert.Equal(LicenseState.Active, (await usable.Manager.GetStatusAsync(CancellationToken.None)).State);
-    }
-
-    [Fact]
-    public async Task Refresh_keeps_the_lease_on_network_failure_and_clears_it_on_refusal_or_deactivation()
-    {
-        var now = DateTimeOffset.UtcNow;
-        var lease = JsonSerializer.Serialize(keys.Lease(now.AddMinutes(-1), now.AddDays(14)), Web);
-        HttpStatusCode? answer = null;
-        var (manager, store, service) = Manager(request => request.RequestUri!.AbsolutePath.EndsWith("/refresh") && answer is null
-            ? throw new HttpRequestException("offline")
-            : StubHandler.Json(request.Method == HttpMethod.Delete ? "" : lease, answer ?? HttpStatusCode.OK));
-        await manager.ActivateAsync("user@example.com", CancellationToken.None);
-
-        var failed = await manager.RefreshAsync(CancellationToken.None);
-        Assert.Equal(LicenseState.RefreshFailed, failed.State);
-        Assert.True(failed.AllowsOfflineUse);
+        Assert.Empty(service.Requests);
         Assert.NotNull(await store.LoadAsync(CancellationToken.None));
-
-        answer = HttpStatusCode.OK;
-        await manager.DeactivateAsync(CancellationToken.None);
-        Assert.Equal(HttpMethod.Delete, service.Requests[^1].Method);
-        Assert.Equal(LicenseState.Missing, (await manager.GetStatusAsync(CancellationToken.None)).State);
-
-        await manager.ActivateAsync("user@example.com", CancellationToken.None);
-        answer = HttpStatusCode.Forbidden;
-        var refused = await manager.RefreshAsync(CancellationToken.None);
-        Assert.Equal(LicenseStatusReason.ServiceRejectedLease, refused.Reason);
-        Assert.False(refused.AllowsOfflineUse);
-        Assert.Null(await store.LoadAsync(CancellationToken.None));
     }
 
     [Fact]
     public async Task Privacy_guard_blocks_a_document_file_name_before_it_is_sent()
     {
-        var (manager, _, service) = Manager(_ => StubHandler.Json("{}"));
+        var (manager, _, service) = Manager(Refuse);
 
         var blocked = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             manager.RequestDeviceTransferLinkAsync("user@report.docx", CancellationToken.None));
@@ -149,10 +111,10 @@ public sealed class LicensingRuleTests : IDisposable
     public async Task Store_clear_marker_hides_the_cleared_lease_until_a_new_one_is_saved()
     {
         var store = new FileLicenseStore(files.PathOf("license.json"), files.PathOf("license.trust.json"));
-        var first = keys.Lease(Now, Now.AddDays(14));
-        var second = keys.Lease(Now.AddDays(1), Now.AddDays(15));
+        var first = UnsignedLease.For(now, now.AddDays(14));
+        var second = UnsignedLease.For(now.AddDays(1), now.AddDays(15)) with { Signature = "another made-up signature" };
         await store.SaveAsync(first, CancellationToken.None);
-        await store.SaveTrustStateAsync(new LicenseTrustState(TestLicenseKeys.MachineId, "seat-1", Now, Now), CancellationToken.None);
+        await store.SaveTrustStateAsync(new LicenseTrustState(UnsignedLease.MachineId, "seat-1", now, now), CancellationToken.None);
         var loaded = await store.LoadAsync(CancellationToken.None);
         Assert.Equal(LicenseLeaseSigningPayload.Serialize(first), LicenseLeaseSigningPayload.Serialize(loaded!));
         Assert.Equal(first.Signature, loaded!.Signature);

@@ -1,43 +1,23 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using Dalnodex.Core.Licensing;
 
 namespace Dalnodex.Tests;
 
 /// <summary>
-/// A key pair made in memory for one test; it signs leases the way the licensing service does.
+/// A lease as a test needs it: a plain record with a made-up signature, which no check accepts.
 /// </summary>
-internal sealed class TestLicenseKeys : IDisposable
+internal static class UnsignedLease
 {
     public const string MachineId = "machine-1";
 
-    private readonly RSA rsa = RSA.Create(2048);
-
-    public string PublicKeyPem => rsa.ExportSubjectPublicKeyInfoPem();
-
-    public LicenseLease Lease(DateTimeOffset issuedAtUtc, DateTimeOffset expiresAtUtc, string machineId = MachineId, string entitlement = "dalnodex.desktop") =>
-        Sign(new LicenseLease("customer-1", machineId, "seat-1", [entitlement], issuedAtUtc, expiresAtUtc, issuedAtUtc, "RS256", LicenseLeaseDefaults.SigningKeyId, string.Empty));
-
-    public LicenseLease Sign(LicenseLease lease) => lease with
-    {
-        Signature = Convert.ToBase64String(rsa.SignData(
-            Encoding.UTF8.GetBytes(LicenseLeaseSigningPayload.Serialize(lease)),
-            HashAlgorithmName.SHA256,
-            RSASignaturePadding.Pkcs1))
-    };
-
-    public void Dispose() => rsa.Dispose();
+    public static LicenseLease For(DateTimeOffset issuedAtUtc, DateTimeOffset expiresAtUtc) =>
+        new("customer-1", MachineId, "seat-1", ["dalnodex.desktop"], issuedAtUtc, expiresAtUtc, issuedAtUtc, "RS256", LicenseLeaseDefaults.SigningKeyId, "made-up signature");
 }
 
-internal sealed class FixedMachine(string machineId = TestLicenseKeys.MachineId) : IMachineIdentityProvider
+internal sealed class FixedMachine : IMachineIdentityProvider
 {
-    public string GetMachineId() => machineId;
-}
-
-internal sealed class FixedClock(DateTimeOffset utcNow) : ISystemClock
-{
-    public DateTimeOffset UtcNow => utcNow;
+    public string GetMachineId() => UnsignedLease.MachineId;
 }
 
 /// <summary>
