@@ -1,6 +1,7 @@
 using Dalnodex.Core.Extraction;
 using Dalnodex.Infrastructure;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Dalnodex.Tests;
@@ -97,5 +98,6 @@ public sealed class ExtractionJobTests : IDisposable
             .Select(row => string.Join("|", row.Elements<TableCell>().Select(cell => cell.InnerText)))
             .ToArray();
         Assert.Equal(["Acronym|Definition|Page", "No Acronyms Found||"], rows);
+        Assert.DoesNotContain(new OpenXmlValidator().Validate(document), error => error.Node is TableCell);
     }
 }

@@ -66,6 +66,6 @@ public sealed class OpenXmlWordTableResultExporter : IResultExporter
 
     private static TableCell CreateCell(string text) =>
         new(
-            new Paragraph(new Run(new Text(text ?? string.Empty))),
-            new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Auto }));
+            new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Auto }),
+            new Paragraph(new Run(new Text(text ?? string.Empty))));
 }

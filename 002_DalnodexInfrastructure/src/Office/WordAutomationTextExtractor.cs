@@ -49,12 +49,11 @@ public sealed class WordAutomationTextExtractor : IDocumentTextExtractor
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Word's whole content comes back as a single page numbered 1; no per-page split
-                // is made here.
+                // is made here, so the text is never page exact. Exact pages come from the Word
+                // layout lookup that the workflow runs afterwards.
                 return new DocumentText(
                     [new DocumentPage(1, text)],
-                    requireExactWordPageNumbers
-                        ? DocumentFidelity.PageExact
-                        : DocumentFidelity.StructureOnly,
+                    DocumentFidelity.StructureOnly,
                     "word-automation");
             }
             catch (COMException exception)
