@@ -14,12 +14,19 @@ public sealed class InstallerJobTests : IDisposable
 
     private readonly TestFiles files = new();
 
+    private string? setupTempDirectory;
+
     public void Dispose() => files.Dispose();
 
     private (int ExitCode, string Output) RunSetup(params string[] args)
     {
         var startInfo = new ProcessStartInfo("mono") { WorkingDirectory = files.Directory, RedirectStandardError = true, RedirectStandardOutput = true };
         startInfo.ArgumentList.Add(SetupPath);
+        if (setupTempDirectory is not null)
+        {
+            startInfo.Environment["TMPDIR"] = setupTempDirectory;
+        }
+
         foreach (var arg in args)
         {
             startInfo.ArgumentList.Add(arg);
@@ -42,6 +49,18 @@ public sealed class InstallerJobTests : IDisposable
         Assert.Equal(0, install.ExitCode);
         Assert.True(File.Exists(Path.Combine(installDirectory, "Dalnodex.App.exe")));
         Assert.Equal(File.ReadAllBytes(SetupPath), File.ReadAllBytes(Path.Combine(installDirectory, "DalnodexSetup.exe")));
+
+        // Setup run again with its temp folder on another volume still replaces the install.
+        setupTempDirectory = Directory.CreateDirectory(Path.Combine("/dev/shm", Path.GetFileName(files.Directory))).FullName;
+        try
+        {
+            Assert.Equal(0, RunSetup("--quiet", "--no-start", "--no-shortcuts", "--install-dir", installDirectory).ExitCode);
+            Assert.True(File.Exists(Path.Combine(installDirectory, "Dalnodex.App.exe")));
+        }
+        finally
+        {
+            Directory.Delete(setupTempDirectory, recursive: true);
+        }
 
         var uninstall = RunSetup("--uninstall", "--quiet", "--install-dir", installDirectory);
 

@@ -55,8 +55,9 @@ internal static class Program
     {
         string installDirectory = ResolveInstallDirectory(options);
         // The staging folder name is unique per run, so two setups running at once never extract
-        // into the same folder.
-        string stagingDirectory = Path.Combine(Path.GetTempPath(), "DalnodexInstall-" + Guid.NewGuid().ToString("N"));
+        // into the same folder. It sits beside the install directory, on the same volume, so the
+        // move that replaces the install never crosses volumes.
+        string stagingDirectory = Path.Combine(Path.GetDirectoryName(installDirectory) ?? Path.GetTempPath(), "DalnodexInstall-" + Guid.NewGuid().ToString("N"));
         List<string> warnings = [];
 
         try
@@ -555,7 +556,7 @@ internal static class Program
         }
 
         // When setup runs from the copy inside the install directory, that folder cannot be
-        // deleted while the process is alive, so removal is handed to cmd.exe.
+        // deleted while the process is alive, so removal is handed to PowerShell.
         if (IsRunningFromInstallDirectory(installDirectory))
         {
             TryScheduleInstallDirectoryRemoval(installDirectory, warnings);
@@ -611,16 +612,21 @@ internal static class Program
 
     private static void ScheduleInstallDirectoryRemoval(string installDirectory)
     {
-        // Embedded quotes are doubled so the path stays one quoted argument to rmdir.
-        string escapedInstallDirectory = installDirectory.Replace("\"", "\"\"", StringComparison.Ordinal);
-        // The 2-second wait gives this process time to exit and release its executable before
-        // rmdir runs. The cmd process is not awaited.
-        string commandLine = $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{escapedInstallDirectory}\"";
+        // Embedded single quotes are doubled so the path stays one quoted PowerShell string.
+        string escapedInstallDirectory = installDirectory.Replace("'", "''", StringComparison.Ordinal);
+        // PowerShell waits until this process has exited and released its executable, however long
+        // the rest of uninstall takes, before the folder is removed. It is not awaited.
+        string commandLine = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"" +
+            $"Wait-Process -Id {Process.GetCurrentProcess().Id} -ErrorAction SilentlyContinue; " +
+            $"Remove-Item -LiteralPath '{escapedInstallDirectory}' -Recurse -Force\"";
 
         Process.Start(new ProcessStartInfo
         {
-            FileName = "cmd.exe",
+            FileName = "powershell.exe",
             Arguments = commandLine,
+            // Started outside the install directory, so its own working directory does not hold
+            // the folder open when setup was started from there.
+            WorkingDirectory = Path.GetTempPath(),
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
             UseShellExecute = false,
