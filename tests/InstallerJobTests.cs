@@ -60,6 +60,7 @@ public sealed class InstallerJobTests : IDisposable
         finally
         {
             Directory.Delete(setupTempDirectory, recursive: true);
+            setupTempDirectory = null;
         }
 
         var uninstall = RunSetup("--uninstall", "--quiet", "--install-dir", installDirectory);
