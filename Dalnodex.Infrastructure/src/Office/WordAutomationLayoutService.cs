@@ -61,7 +61,7 @@ public sealed class WordAutomationLayoutService
                     try
                     {
                         // Changes are discarded, so the source file is never written.
-                        document.Close(SaveChanges: 0);
+                        document.Close(SaveChanges: WordAutomationCom.WdDoNotSaveChanges);
                     }
                     catch (COMException)
                     {
@@ -112,9 +112,9 @@ public sealed class WordAutomationLayoutService
                     find.ClearFormatting();
                     find.Text = acronym;
                     find.Forward = true;
-                    // Wrap 0 stops the search at the end of the range instead of wrapping to the
-                    // start, so the loop always ends.
-                    find.Wrap = 0;
+                    // WdFindStop stops the search at the end of the range instead of wrapping to
+                    // the start, so the loop always ends.
+                    find.Wrap = WordAutomationCom.WdFindStop;
                     find.MatchCase = true;
                     find.MatchWholeWord = ShouldUseWholeWordMatch(acronym);
 
@@ -129,7 +129,7 @@ public sealed class WordAutomationLayoutService
 
                     // Execute has moved the range onto the match, so this reads the page of that
                     // match. The same page is added again for each further match on it.
-                    pages.Add(Convert.ToInt32(range.Information[1]));
+                    pages.Add(Convert.ToInt32(range.Information[WordAutomationCom.WdActiveEndAdjustedPageNumber]));
 
                     // In this mode only the first match's page is reported.
                     if (pageMode == PageReportingMode.FirstPage)

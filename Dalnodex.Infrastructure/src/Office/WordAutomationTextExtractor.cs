@@ -69,9 +69,9 @@ public sealed class WordAutomationTextExtractor : IDocumentTextExtractor
                 {
                     try
                     {
-                        // SaveChanges 0 closes without saving; a failed close is swallowed so the
-                        // reference is still released and the original error is kept.
-                        document.Close(SaveChanges: 0);
+                        // WdDoNotSaveChanges closes without saving; a failed close is swallowed so
+                        // the reference is still released and the original error is kept.
+                        document.Close(SaveChanges: WordAutomationCom.WdDoNotSaveChanges);
                     }
                     catch (COMException)
                     {
