@@ -218,9 +218,9 @@ public static class PackagedOfficeAutomationSelfTest
 
         try
         {
-            var progId = Type.GetTypeFromProgID("Word.Application")
+            var applicationType = Type.GetTypeFromProgID("Word.Application")
                 ?? throw new InvalidOperationException("Word.Application is not registered.");
-            application = Activator.CreateInstance(progId)
+            application = Activator.CreateInstance(applicationType)
                 ?? throw new InvalidOperationException("Word.Application could not be started.");
             // The id is read right after start-up, while Hwnd is reachable, so cleanup can still
             // target this instance if Quit fails later.

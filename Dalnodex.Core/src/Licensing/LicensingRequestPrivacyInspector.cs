@@ -228,18 +228,18 @@ public static class LicensingRequestPrivacyInspector
     {
         // Values are percent-decoded again here because JSON strings are unescaped only after the
         // outer decode.
-        var trimmedValue = DecodePercentEncodedValue(value);
-        if (WindowsPathPattern.IsMatch(trimmedValue))
+        var decodedValue = DecodePercentEncodedValue(value);
+        if (WindowsPathPattern.IsMatch(decodedValue))
         {
             return $"{location} appears to contain a local file path.";
         }
 
-        if (DocumentFileNamePattern.IsMatch(trimmedValue))
+        if (DocumentFileNamePattern.IsMatch(decodedValue))
         {
             return $"{location} appears to contain a document filename.";
         }
 
-        return FindEncodedDocumentDerivedValueViolation(trimmedValue, location);
+        return FindEncodedDocumentDerivedValueViolation(decodedValue, location);
     }
 
     private static string? FindEncodedDocumentDerivedValueViolation(string value, string location)
