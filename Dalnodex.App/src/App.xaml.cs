@@ -22,8 +22,7 @@ public partial class App : System.Windows.Application
 
         if (PackagedLicensingSelfTest.IsRequested(e.Args)) {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            int exitCode = await PackagedLicensingSelfTest.RunAsync(e.Args, CancellationToken.None);
-            Shutdown(exitCode);
+            Shutdown(await PackagedLicensingSelfTest.RunAsync(e.Args, CancellationToken.None));
             return;
         }
 

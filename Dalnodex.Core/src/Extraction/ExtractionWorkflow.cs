@@ -57,24 +57,24 @@ public sealed class ExtractionWorkflow : IExtractionWorkflow
         // least one row; otherwise extracted pages stand.
         if (RequiresWordPageFidelity(
                 request.DocumentPath,
-                request.RequireExactWordPageNumbers))
-            if (result.Rows.Count > 0)
-            {
-                // Acronyms are de-duplicated case-sensitively, so "Abc" and "ABC" are looked up
-                // separately.
-                var acronyms = result.Rows
-                    .Select(row => row.Acronym)
-                    .Distinct(StringComparer.Ordinal)
-                    .ToArray();
+                request.RequireExactWordPageNumbers)
+            && result.Rows.Count > 0)
+        {
+            // Acronyms are de-duplicated case-sensitively, so "Abc" and "ABC" are looked up
+            // separately.
+            var acronyms = result.Rows
+                .Select(row => row.Acronym)
+                .Distinct(StringComparer.Ordinal)
+                .ToArray();
 
-                var pageNumbers = await wordLayoutService.GetPageNumbersAsync(
-                    request.DocumentPath,
-                    acronyms,
-                    request.PageMode,
-                    cancellationToken);
+            var pageNumbers = await wordLayoutService.GetPageNumbersAsync(
+                request.DocumentPath,
+                acronyms,
+                request.PageMode,
+                cancellationToken);
 
-                result = result.WithPageNumbers(pageNumbers);
-            }
+            result = result.WithPageNumbers(pageNumbers);
+        }
 
         return result;
     }

@@ -10,7 +10,7 @@ public interface ILicenseStore
     /// </summary>
     Task<LicenseLease?> LoadAsync(CancellationToken cancellationToken);
 
-/// <summary>
+    /// <summary>
     /// Saves the lease.
     /// </summary>
     Task SaveAsync(LicenseLease lease, CancellationToken cancellationToken);
